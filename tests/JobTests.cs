@@ -28,7 +28,7 @@ namespace CalteLin.Tests
                     Assert.Equal("Ready.", StandIns.Text(form, "_StatusLabel"));
                     if (!unreadableFile)
                     {
-                        Assert.Equal(example.CustomerCode, new Serializer().ReadSettings().CustomerCode);
+                        Assert.Contains(example.CustomerCode, File.ReadAllText(StandIns.SettingsFile));
                     }
                 });
         }

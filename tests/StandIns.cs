@@ -105,7 +105,17 @@ namespace CalteLin.Tests
                                                            failure = exc;
                                                        }
 
-                                                       form.Invoke(new Action(form.Close));
+                                                       // A failed script may leave the dialog working; closing
+                                                       // it then would wait on the still-working question.
+                                                       form.Invoke(new Action(() =>
+                                                                                  {
+                                                                                      if (failure != null)
+                                                                                      {
+                                                                                          form.Controls["_Button"].Enabled = true;
+                                                                                      }
+
+                                                                                      form.Close();
+                                                                                  }));
                                                    });
                                   };
                 timer.Start();
