@@ -274,11 +274,17 @@ namespace CalteLin.Stubs
                 case 0x6C: // NUMERICN: max length, precision, scale, length, sign, magnitude
                     reader.ReadBytes(2);
                     var scale = reader.ReadByte();
-                    var magnitude = new int[4];
                     var size = reader.ReadByte();
-                    var isPositive = size == 0 || reader.ReadByte() == 1;
-                    Buffer.BlockCopy(reader.ReadBytes(Math.Max(0, size - 1)), 0, magnitude, 0, Math.Max(0, size - 1));
-                    value = size == 0 ? null : (object) new decimal(magnitude[0], magnitude[1], magnitude[2], !isPositive, scale);
+                    if (size == 0)
+                    {
+                        value = null;
+                        break;
+                    }
+
+                    var isNegative = reader.ReadByte() == 0;
+                    var magnitude = new int[4];
+                    Buffer.BlockCopy(reader.ReadBytes(size - 1), 0, magnitude, 0, size - 1);
+                    value = new decimal(magnitude[0], magnitude[1], magnitude[2], isNegative, scale);
                     break;
                 case 0x68: // BITN
                     reader.ReadByte();
