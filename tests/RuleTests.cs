@@ -45,7 +45,7 @@ namespace CalteLin.Tests
         [Fact]
         public void GetFormattedUrl_PutsCodeAndIdIntoTemplate()
         {
-            var settings = new DownloadSettings {UrlFormatString = "http://host/{0}?key={1}", CustomerCode = "111", CustomerId = "abc"};
+            var settings = StandIns.Settings("http://host/{0}?key={1}");
             Assert.Equal("http://host/111?key=abc", settings.GetFormattedUrl());
 
             settings.UrlFormatString = "http://host/{2}";

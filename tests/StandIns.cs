@@ -96,26 +96,8 @@ namespace CalteLin.Tests
                                       timer.Stop();
                                       Task.Run(() =>
                                                    {
-                                                       try
-                                                       {
-                                                           script(form);
-                                                       }
-                                                       catch (Exception exc)
-                                                       {
-                                                           failure = exc;
-                                                       }
-
-                                                       // A failed script may leave the dialog working; closing
-                                                       // it then would wait on the still-working question.
-                                                       form.Invoke(new Action(() =>
-                                                                                  {
-                                                                                      if (failure != null)
-                                                                                      {
-                                                                                          form.Controls["_Button"].Enabled = true;
-                                                                                      }
-
-                                                                                      form.Close();
-                                                                                  }));
+                                                       failure = _Run(form, script);
+                                                       form.Invoke(new Action(form.Close));
                                                    });
                                   };
                 timer.Start();
@@ -123,6 +105,26 @@ namespace CalteLin.Tests
             }
 
             Assert.Null(failure);
+        }
+
+        /// <summary>
+        /// A failed script may leave the dialog working; closing it then would wait on the
+        /// still-working question, so the button is enabled for the close.
+        /// </summary>
+        private static Exception _Run(DownloadForm form, Action<DownloadForm> script)
+        {
+            Exception failure = null;
+            try
+            {
+                script(form);
+            }
+            catch (Exception exc)
+            {
+                failure = exc;
+                form.Invoke(new Action(() => form.Controls["_Button"].Enabled = true));
+            }
+
+            return failure;
         }
 
         public static string Text(DownloadForm form, string controlName)
