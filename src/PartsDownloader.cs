@@ -18,8 +18,6 @@ namespace CalteLin
             var request = (HttpWebRequest) WebRequest.Create(formattedUrl);
             // Minutes to milliseconds: the default 10 gives 10*60*1000 = 600000.
             request.Timeout = settings.TimeoutMinutes*60*1000;
-            // Asks the server for the bytes from offset 1024 onward.
-            request.AddRange(1024);
 
             WebResponse response = null;
             try

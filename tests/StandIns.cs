@@ -54,7 +54,15 @@ namespace CalteLin.Tests
                                    string body;
                                    context.Response.StatusCode = _Catalog.TryGetValue(context.Request.Url.AbsolutePath, out body) ? 200 : 404;
                                    var bytes = Encoding.UTF8.GetBytes(body ?? "Not found");
-                                   context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                                   // Honours "Range: bytes=N-" as a catalog server may: 206 and the bytes from N on.
+                                   var range = context.Request.Headers["Range"];
+                                   var from = range == null ? 0 : Math.Min(int.Parse(range.Substring("bytes=".Length).TrimEnd('-')), bytes.Length);
+                                   if (range != null && body != null)
+                                   {
+                                       context.Response.StatusCode = 206;
+                                   }
+
+                                   context.Response.OutputStream.Write(bytes, from, bytes.Length - from);
                                    context.Response.Close();
                                }
                            }) {IsBackground = true}.Start();
