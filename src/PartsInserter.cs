@@ -63,8 +63,8 @@ namespace CalteLin
         }
 
         /// <summary>
-        /// Returns false when there are no part elements or at the first row that fails; rows
-        /// already inserted stay, since no transaction wraps them.
+        /// Returns false when there are no part elements and throws at the first row that fails;
+        /// rows already inserted stay, since no transaction wraps them.
         /// </summary>
         private bool _Insert(string tableName, SqlConnection connection, XmlDocument document)
         {
@@ -103,7 +103,8 @@ namespace CalteLin
                     }
                     catch (Exception)
                     {
-                        return false;
+                        // Insert writes the exception to the error file and returns false.
+                        throw;
                     }
                 }
             }
