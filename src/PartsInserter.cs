@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -92,11 +93,11 @@ namespace CalteLin
                         _AddChildParameter(cmd, "vendor", part, s => _TrimAndLimitLength(s, 124));
                         _AddChildParameter(cmd, "manPartNo", part, s => _TrimAndLimitLength(s, 50));
                         _AddChildParameter(cmd, "partNo", part, s => _TrimAndLimitLength(s, 50));
-                        // Decimal.Parse and Boolean.Parse use the current culture and throw on bad
-                        // text, which ends the whole import.
-                        _AddChildParameter(cmd, "price", part, s => Decimal.Parse(s));
+                        // Decimal.Parse reads the invariant format that XML uses, whatever the host's
+                        // culture; it and Boolean.Parse throw on bad text, which ends the whole import.
+                        _AddChildParameter(cmd, "price", part, s => Decimal.Parse(s, CultureInfo.InvariantCulture));
                         _AddChildParameter(cmd, "desc", part, s => _TrimAndLimitLength(s, 248));
-                        _AddChildParameter(cmd, "msrp", part, s => Decimal.Parse(s));
+                        _AddChildParameter(cmd, "msrp", part, s => Decimal.Parse(s, CultureInfo.InvariantCulture));
                         _AddChildParameter(cmd, "discontinue", part, s => Boolean.Parse(s));
                         _AddChildParameter(cmd, "lastModified", part, s => XmlConvert.ToDateTime(s, XmlDateTimeSerializationMode.Local));
                         cmd.ExecuteNonQuery();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -38,11 +39,20 @@ namespace CalteLin.Tests
         {
             new Serializer().WriteSetttings(StandIns.Settings(StandIns.CatalogUrl + "{0}.xml?access-key={1}"));
 
-            StandIns.ShowDialog(new CalteLinService(), "Host]Parts", form =>
-                {
-                    Assert.Equal("Finished saving parts.", StandIns.Download(form));
-                    Assert.Equal("Finished saving parts.", StandIns.Download(form));
-                });
+            // A host whose culture writes decimals with a comma reads the catalog's prices the same.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                StandIns.ShowDialog(new CalteLinService(), "Host]Parts", form =>
+                    {
+                        Assert.Equal("Finished saving parts.", StandIns.Download(form));
+                        Assert.Equal("Finished saving parts.", StandIns.Download(form));
+                    });
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             Assert.Equal(new[]
                              {
