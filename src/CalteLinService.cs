@@ -125,7 +125,7 @@ namespace CalteLin
             try
             {
                 var writer = new Serializer();
-                writer.WriteSetttings(settings);
+                writer.WriteSettings(settings);
             }
             catch (Exception)
             {

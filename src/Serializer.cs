@@ -26,7 +26,7 @@ namespace CalteLin
             if (!File.Exists(_Path))
             {
                 var settings = DownloadSettings.NewExampleSettings();
-                WriteSetttings(settings);
+                WriteSettings(settings);
                 return settings;
             }
 
@@ -38,7 +38,7 @@ namespace CalteLin
             }
         }
 
-        public void WriteSetttings(DownloadSettings settings)
+        public void WriteSettings(DownloadSettings settings)
         {
             var serializer = new XmlSerializer(settings.GetType());
             // Creates or overwrites the whole file each time.

@@ -37,7 +37,7 @@ namespace CalteLin.Tests
         [Fact]
         public void Download_ReplacesHostTableWithCatalogParts()
         {
-            new Serializer().WriteSetttings(StandIns.Settings(StandIns.CatalogUrl + "{0}.xml?access-key={1}"));
+            new Serializer().WriteSettings(StandIns.Settings(StandIns.CatalogUrl + "{0}.xml?access-key={1}"));
 
             // A host whose culture writes decimals with a comma reads the catalog's prices the same.
             CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
@@ -102,7 +102,7 @@ namespace CalteLin.Tests
         [Fact]
         public void FailedDownload_ShowsDownloadErrorAndEnablesInput()
         {
-            new Serializer().WriteSetttings(StandIns.Settings(StandIns.CatalogUrl + "missing/{0}"));
+            new Serializer().WriteSettings(StandIns.Settings(StandIns.CatalogUrl + "missing/{0}"));
 
             StandIns.ShowDialog(new CalteLinService(), "Parts", form =>
                 Assert.Equal("An error occurred while downloading. Verify your settings and try again.", StandIns.Download(form)));
