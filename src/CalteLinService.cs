@@ -37,8 +37,7 @@ namespace CalteLin
             try
             {
                 var reader = new Serializer();
-                var settings = reader.ReadSettings();
-                return settings;
+                return reader.ReadSettings();
             }
             catch (Exception)
             {
