@@ -46,13 +46,13 @@ namespace CalteLin
         }
 
         private void _BindSettings(
-            DownloadSettings value, TextBox textBox,
+            DownloadSettings settings, TextBox textBox,
             string settingsPropertyName)
         {
             // Clearing first keeps a second assignment from throwing over an existing binding on
             // the Text property.
             textBox.DataBindings.Clear();
-            textBox.DataBindings.Add("Text", value, settingsPropertyName);
+            textBox.DataBindings.Add("Text", settings, settingsPropertyName);
         }
 
         /// <summary>
