@@ -6,7 +6,7 @@ using Xunit;
 namespace CalteLin.Tests
 {
     /// <summary>
-    /// The rules and error paths that the jobs rest on.
+    /// The rules and error paths that the dialog rests on.
     /// </summary>
     public class RuleTests
     {

@@ -5,9 +5,9 @@ using Xunit;
 namespace CalteLin.Tests
 {
     /// <summary>
-    /// One test a job, each through CalteLinService.ShowDialog as a host calls it.
+    /// What the dialog does for its host, each through CalteLinService.ShowDialog as a host calls it.
     /// </summary>
-    public class JobTests
+    public class DialogTests
     {
         [Theory]
         [InlineData(false)]
